@@ -248,7 +248,7 @@ namespace TaltaTo.WinForms
             JToken img_url_obj = ((JObject)image.Tag).GetValue("img_url");
             // A finished task loads any "img_url" key, even an empty one; an unfinished task loads
             // only a non-empty one, and an image without a URL keeps its spinner.
-            if (img_url_obj != null && task_finished || (!task_finished && img_url_obj != null && img_url_obj.HasValues))
+            if (img_url_obj != null && task_finished || (!task_finished && img_url_obj != null && !string.IsNullOrEmpty((string)img_url_obj)))
             {
                 // 有这个key就加载图片，没有就是生成中
                 image.SetAsReferImageButtonClick += this.Image_SetAsReferImageButtonClick;

@@ -48,6 +48,8 @@ namespace TaltaTo.WinForms
         public string Message { get; set; }
     }
 
+    public delegate void LoginSuccessEventHandler(object sender, LoginSuccessEventArgs e);
+
     /// <summary>
     /// LoginScreen.xaml 的交互逻辑
     /// </summary>
