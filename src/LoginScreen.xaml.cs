@@ -85,7 +85,7 @@ namespace TaltaTo.WinForms
             if (Regex.IsMatch(this.textboxMobile.Text, @"^1[3456789]\d{9}$"))
             {
                 JObject sendSmsCodeResult = RequestUtils.SendSmsCode(textboxMobile.Text);
-                if (sendSmsCodeResult != null && sendSmsCodeResult.ContainsKey("success") && ((JToken)sendSmsCodeResult).Value<bool>("success"))
+                if (sendSmsCodeResult != null && sendSmsCodeResult.ContainsKey("success") && sendSmsCodeResult.Value<bool>("success"))
                 {
                     MessageBox.Show("短信验证码已发送，请注意查收。");
                 } else
@@ -135,10 +135,10 @@ namespace TaltaTo.WinForms
             if (login != null)
             {
 
-                userAccessToken = ((JToken)login).Value<string>("access_token");
-                userId = ((JToken)login).Value<string>("user_id");
+                userAccessToken = login.Value<string>("access_token");
+                userId = login.Value<string>("user_id");
                 // Throws if "user_info" is missing, because ToObject is then called on null.
-                userInfo = ((JToken)((JToken)login).Value<JObject>("user_info")).ToObject<UserInfo>();
+                userInfo = login.Value<JObject>("user_info").ToObject<UserInfo>();
                 // The screen is hidden before the event is raised, so handlers run with the login
                 // screen already hidden.
                 this.Visibility = Visibility.Hidden;
@@ -158,7 +158,7 @@ namespace TaltaTo.WinForms
             JObject userProfile = RequestUtils.GetUserProfile(this.userAccessToken);
             if (userProfile != null)
             {
-                this.userInfo = ((JToken)userProfile).ToObject<UserInfo>();
+                this.userInfo = userProfile.ToObject<UserInfo>();
                 return true;
             }
             return false;
