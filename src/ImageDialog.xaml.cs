@@ -306,7 +306,7 @@ namespace TaltaTo.WinForms
                     // InvalidOperationException catch does not handle.
                     foreach (JObject obj in _imagesJObjects)
                     {
-                        ImagePanel image = CreateImagePanelForPanelSet(obj, _width, i, ref task_status, ref task_finished);
+                        CreateImagePanelForPanelSet(obj, _width, i, ref task_status, ref task_finished);
                         ++i;
                         Common.DispatcherHelper.DoEvents();
                     }
@@ -472,7 +472,7 @@ namespace TaltaTo.WinForms
                     int col_index = (int)panelImage.GetValue(Grid.ColumnProperty);
                     if (col_index > index)
                     {
-                        panelImage.SetValue(Grid.ColumnProperty, (int)(col_index - 1));
+                        panelImage.SetValue(Grid.ColumnProperty, col_index - 1);
                     }
                 }
             }
